@@ -751,7 +751,7 @@ namespace PrtblBuilder
                                                         }
                                                         catch (Exception ex)
                                                         {
-                                                            this.DispatcherWriteLog($"Копирование закончилось неудачей: {file} ({ex.Message})", LogMessage.LogLevel.Error);
+                                                            this.DispatcherWriteLog($"Копирование закончилось неудачей: {file.Source} ({ex.Message})", LogMessage.LogLevel.Error);
                                                         }
                                                     }
                                                 }
