@@ -35,7 +35,7 @@ namespace PrtblBuilder
                         // The range spans the whole document, so loading replaces existing content
                         // rather than appending.
                         TextRange range = new TextRange(box.Document.ContentStart, box.Document.ContentEnd);
-                        range.Load(value.Stream, DataFormats.Rtf);
+                        using (value.Stream) range.Load(value.Stream, DataFormats.Rtf);
                     }
                 }
             }

@@ -262,9 +262,9 @@ namespace PrtblBuilder
         {
             get
             {
-                // Cancel closes the main window on every page except Bye, including while a copy
-                // is running.
-                if (_btnCancelClick == null) _btnCancelClick = new RelayCommand(p => SelectedTabIndex != 3, p => Application.Current.MainWindow.Close());
+                // Cancel closes the main window on every page except Bye. While a copy is running it
+                // cancels the copy instead, and the worker reports the run as aborted.
+                if (_btnCancelClick == null) _btnCancelClick = new RelayCommand(p => SelectedTabIndex != 3, p => { if (InProgress) cts.Cancel(); else Application.Current.MainWindow.Close(); });
                 return _btnCancelClick;
             }
         }
@@ -293,17 +293,14 @@ namespace PrtblBuilder
                         switch (SelectedTabIndex)
                         {
                             case (int)PageIDs.Progress:
+                                // InProgress is set here on the UI thread, before the worker
+                                // starts. It keeps Next disabled on the Progress page until the
+                                // success or error path clears it.
+                                InProgress = true;
                                 Task.Factory.StartNew(() =>
                                 {
                                     try
                                     {
-                                        // InProgress is set asynchronously on the UI thread. It
-                                        // keeps Next disabled on the Progress page until the
-                                        // success or error path clears it.
-                                        Application.Current.Dispatcher.InvokeAsync(() =>
-                                        {
-                                            InProgress = true;
-                                        });
                                         Application.Current.Dispatcher.UnhandledException += new DispatcherUnhandledExceptionEventHandler(Dispatcher_UnhandledException);
                                         this.DispatcherWriteLog($@"Каталог с программой: {SelectedSourcePrograms.InstallLocation}", LogMessage.LogLevel.Info);
                                         this.DispatcherWriteLog($@"Каталог назначения: {SelectedDestinationFolders}", LogMessage.LogLevel.Info);
@@ -321,7 +318,7 @@ namespace PrtblBuilder
                                                 files.Add(new CopyFileInfo
                                                 {
                                                     Source = file,
-                                                    Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'),
+                                                    Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders,
                                                                                                 SelectedSourcePrograms.Name + " v" + SelectedSourcePrograms.Version,
                                                                                                  file.Remove(0, SelectedSourcePrograms.InstallLocation.Length).Trim('\\')))
                                                 });
@@ -346,9 +343,9 @@ namespace PrtblBuilder
                                                 {
                                                     string file1 = FileHelper.GetUNCPath(file);
                                                     // All database and licence folders are collected
-                                                    // whatever program is selected. Only the destination
-                                                    // subfolder depends on SelectedSourcePrograms.Name.
-                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"AppData\Syvetra\{SelectedSourcePrograms.Name}\Data".Trim('\\')));
+                                                    // whatever program is selected, each into the
+                                                    // subfolder of the product it belongs to.
+                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD5\Data".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
                                                         Source = file1,
@@ -369,11 +366,7 @@ namespace PrtblBuilder
                                                 foreach (var file in Directory.GetFiles(DataEW5Folder, "*.*", SearchOption.AllDirectories))
                                                 {
                                                     string file1 = FileHelper.GetUNCPath(file);
-                                                    // This folder and DataSW5Folder both map into the
-                                                    // same destination under the selected program's
-                                                    // name. A relative path present in both produces two
-                                                    // entries for one destination.
-                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"AppData\Syvetra\{SelectedSourcePrograms.Name}\Data".Trim('\\')));
+                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\ExpertWIZARD\Data".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
                                                         Source = file1,
@@ -394,11 +387,7 @@ namespace PrtblBuilder
                                                 foreach (var file in Directory.GetFiles(Data4Folder, "*.*", SearchOption.AllDirectories))
                                                 {
                                                     string file1 = FileHelper.GetUNCPath(file);
-                                                    // This block and the other License4 blocks use a
-                                                    // fixed folder name instead of
-                                                    // SelectedSourcePrograms.Name. Their destination is
-                                                    // the same whichever program is selected.
-                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"AppData\Syvetra\SmetaWIZARD4\Data".Trim('\\')));
+                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD4\Data".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
                                                         Source = file1,
@@ -419,7 +408,7 @@ namespace PrtblBuilder
                                                 foreach (var file in Directory.GetFiles(LicenseSW5DataFolder, "*.*", SearchOption.AllDirectories))
                                                 {
                                                     string file1 = FileHelper.GetUNCPath(file);
-                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"AppData\Syvetra\{SelectedSourcePrograms.Name}\license\data".Trim('\\')));
+                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD5\license\data".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
                                                         Source = file1,
@@ -440,7 +429,7 @@ namespace PrtblBuilder
                                                 foreach (var file in Directory.GetFiles(LicenseEW5DataFolder, "*.*", SearchOption.AllDirectories))
                                                 {
                                                     string file1 = FileHelper.GetUNCPath(file);
-                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"AppData\Syvetra\{SelectedSourcePrograms.Name}\license\data".Trim('\\')));
+                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\ExpertWIZARD\license\data".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
                                                         Source = file1,
@@ -461,7 +450,7 @@ namespace PrtblBuilder
                                                 foreach (var file in Directory.GetFiles(License4DataFolder, "*.*", SearchOption.AllDirectories))
                                                 {
                                                     string file1 = FileHelper.GetUNCPath(file);
-                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"AppData\Syvetra\SmetaWIZARD4\license\data".Trim('\\')));
+                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD4\license\data".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
                                                         Source = file1,
@@ -483,7 +472,7 @@ namespace PrtblBuilder
                                         {
                                             foreach (var file in Directory.GetFiles(LicenseSW5ProductFolder, "*.*", SearchOption.AllDirectories))
                                             {
-                                                var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"AppData\Syvetra\{SelectedSourcePrograms.Name}\license\product".Trim('\\')));
+                                                var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD5\license\product".Trim('\\')));
                                                 string file1 = FileHelper.GetUNCPath(file);
                                                 files.Add(new CopyFileInfo
                                                 {
@@ -504,7 +493,7 @@ namespace PrtblBuilder
                                         {
                                             foreach (var file in Directory.GetFiles(LicenseEW5ProductFolder, "*.*", SearchOption.AllDirectories))
                                             {
-                                                var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"AppData\Syvetra\{SelectedSourcePrograms.Name}\license\product".Trim('\\')));
+                                                var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\ExpertWIZARD\license\product".Trim('\\')));
                                                 string file1 = FileHelper.GetUNCPath(file);
                                                 files.Add(new CopyFileInfo
                                                 {
@@ -525,7 +514,7 @@ namespace PrtblBuilder
                                         {
                                             foreach (var file in Directory.GetFiles(License4ProductFolder, "*.*", SearchOption.AllDirectories))
                                             {
-                                                var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"AppData\Syvetra\SmetaWIZARD4\license\product".Trim('\\')));
+                                                var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD4\license\product".Trim('\\')));
                                                 string file1 = FileHelper.GetUNCPath(file);
                                                 files.Add(new CopyFileInfo
                                                 {
@@ -546,7 +535,7 @@ namespace PrtblBuilder
                                         {
                                             foreach (var file in Directory.GetFiles(LicenseSW5ModuleFolder, "*.*", SearchOption.AllDirectories))
                                             {
-                                                var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"AppData\Syvetra\{SelectedSourcePrograms.Name}\license\module".Trim('\\')));
+                                                var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD5\license\module".Trim('\\')));
                                                 string file1 = FileHelper.GetUNCPath(file);
                                                 files.Add(new CopyFileInfo
                                                 {
@@ -567,7 +556,7 @@ namespace PrtblBuilder
                                         {
                                             foreach (var file in Directory.GetFiles(LicenseEW5ModuleFolder, "*.*", SearchOption.AllDirectories))
                                             {
-                                                var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"AppData\Syvetra\{SelectedSourcePrograms.Name}\license\module".Trim('\\')));
+                                                var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\ExpertWIZARD\license\module".Trim('\\')));
                                                 string file1 = FileHelper.GetUNCPath(file);
                                                 files.Add(new CopyFileInfo
                                                 {
@@ -588,7 +577,7 @@ namespace PrtblBuilder
                                         {
                                             foreach (var file in Directory.GetFiles(License4ModuleFolder, "*.*", SearchOption.AllDirectories))
                                             {
-                                                var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"AppData\Syvetra\SmetaWIZARD4\license\module".Trim('\\')));
+                                                var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD4\license\module".Trim('\\')));
                                                 string file1 = FileHelper.GetUNCPath(file);
                                                 files.Add(new CopyFileInfo
                                                 {
@@ -619,12 +608,12 @@ namespace PrtblBuilder
                                                 foreach (var file in Directory.GetFiles(UserTemplateFolder, "*.*", SearchOption.AllDirectories))
                                                 {
                                                     string file1 = FileHelper.GetUNCPath(file);
-                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders.Trim('\\'), $@"User\Documents\Templates".Trim('\\')));
+                                                    var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"User\Documents\Templates".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
                                                         Source = file1,
                                                         Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
-                                                                                                     file.Remove(0, UserTemplateFolder.Length - 1).Trim('\\')))
+                                                                                                     file.Remove(0, UserTemplateFolder.Length).Trim('\\')))
                                                     });
                                                     FilesCountUserTemplates++;
                                                     TotalSize += new FileInfo(file1).Length;
@@ -957,8 +946,9 @@ namespace PrtblBuilder
 #endregion
         /// <summary>
         /// The first settings file is used whenever it exists. The second is read only when the
-        /// first is absent. A read error, a missing node or a missing attribute falls back to
-        /// DefaultUserTemplateSW5Path, whichever file was read.
+        /// first is absent. A read error, a missing node or a missing attribute falls back to the
+        /// default template folder of the product whose file was read, or of SW5 when neither
+        /// file exists.
         /// </summary>
         private string UserTemplateFolder
         {
@@ -1004,6 +994,7 @@ namespace PrtblBuilder
                         {
                             this.DispatcherWriteLog($"Ошибка чтения настроек пользователя {SettingsEW5File}: " + ex.Message, LogMessage.LogLevel.Error);
                         }
+                        return DefaultUserTemplateEW5Path;
                     }
                 }
                 return DefaultUserTemplateSW5Path;
@@ -1103,12 +1094,13 @@ namespace PrtblBuilder
                     // found. An entry visible in both views is added twice.
                     foreach (var RegistryViewEntry in new RegistryView[] { RegistryView.Registry32, RegistryView.Registry64 })
                     {
-                        var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryViewEntry).OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+                        using (var BaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryViewEntry))
+                        using (var key = BaseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
                         if (key != null)
                         {
                             foreach (var SubKey in key.GetSubKeyNames())
                             {
-                                var Inst = key.OpenSubKey(SubKey);
+                                using (var Inst = key.OpenSubKey(SubKey))
                                 if (Inst != null)
                                 {
                                     // Only entries whose Contact and DisplayName equal the fixed
