@@ -129,7 +129,7 @@ namespace PrtblBuilder
 #endregion
 #region IsVisibleOpenResultFolder
         private bool _IsVisibleOpenResultFolder = true;
-        public bool IsIsVisibleOpenResultFolder
+        public bool IsVisibleOpenResultFolder
         {
             get { return _IsVisibleOpenResultFolder; }
             set {
@@ -765,7 +765,7 @@ namespace PrtblBuilder
                                         Application.Current.Dispatcher.Invoke((Action)delegate
                                         {
                                             InProgress = false;
-                                            IsIsVisibleOpenResultFolder = false;
+                                            IsVisibleOpenResultFolder = false;
                                             IsOpenResultFolderSelected = false;
                                             SelectedTabIndex++;
                                             WriteLog("Копирование прервано: " + ex.Message, LogMessage.LogLevel.Error);
