@@ -264,7 +264,7 @@ namespace PrtblBuilder
             {
                 // Cancel closes the main window on every page except Bye. While a copy is running it
                 // cancels the copy instead, and the worker reports the run as aborted.
-                if (_btnCancelClick == null) _btnCancelClick = new RelayCommand(p => SelectedTabIndex != 3, p => { if (InProgress) cts.Cancel(); else Application.Current.MainWindow.Close(); });
+                if (_btnCancelClick == null) _btnCancelClick = new RelayCommand(p => SelectedTabIndex != (int)PageIDs.Bye, p => { if (InProgress) cts.Cancel(); else Application.Current.MainWindow.Close(); });
                 return _btnCancelClick;
             }
         }
