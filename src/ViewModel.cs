@@ -332,8 +332,7 @@ namespace PrtblBuilder
                                         // First throws if the item is missing; the constructor
                                         // always adds both settings items. The run reads
                                         // CopySettingsItem.IsChecked, not IsCopyDataBase.
-                                        var SW5DataFiles = CopySettings.First(e => e.Id == CopySettingsItem.SettingsID.CopyDataBases);
-                                        if (SW5DataFiles.IsChecked)
+                                        if (CopySettings.First(e => e.Id == CopySettingsItem.SettingsID.CopyDataBases).IsChecked)
                                         {
                                             #region Подсчет файлов баз SW5
                                             int FilesCountDataSW = 0;
@@ -594,8 +593,7 @@ namespace PrtblBuilder
 
                                         // Templates are collected only when their option item is
                                         // checked.
-                                        var UserSettings = CopySettings.First(e => e.Id == CopySettingsItem.SettingsID.CopyUserTemplates);
-                                        if (UserSettings.IsChecked)
+                                        if (CopySettings.First(e => e.Id == CopySettingsItem.SettingsID.CopyUserTemplates).IsChecked)
                                         {
                                             #region Подсчет пользовательских шаблонов SW5/EW
                                             int FilesCountUserTemplates = 0;
@@ -678,7 +676,7 @@ namespace PrtblBuilder
                                                 DispatcherWriteLog($"Необходимо перезаписать файлов: {OverrideFiles.Count}", OverrideFiles.Count > 0 ? LogMessage.LogLevel.Warning : LogMessage.LogLevel.Normal);
                                                 if (OverrideFiles.Count > 0)
                                                 {
-                                                    Application.Current.Dispatcher.Invoke((Action)delegate
+                                                    Application.Current.Dispatcher.Invoke(delegate
                                                     {
                                                         // An exception thrown inside Dispatcher.Invoke is
                                                         // rethrown on this worker thread. So answering No
@@ -707,7 +705,6 @@ namespace PrtblBuilder
                                                     foreach (CopyFileInfo file in files.AsParallel())
                                                     {
                                                         i++;
-                                                        TimeSpan remaining = (DateTime.Now - Started);
                                                         // Remaining time scales the elapsed time by files
                                                         // left over files done. It counts files, not bytes.
                                                         // Example: 30 s elapsed after 10 of 100 files gives
@@ -715,7 +712,7 @@ namespace PrtblBuilder
                                                         // format shows only the hours component, so whole
                                                         // days do not appear. i is at least 1 here, so there
                                                         // is no division by zero.
-                                                        remaining = TimeSpan.FromSeconds(remaining.TotalSeconds * (files.Count - i) / i);
+                                                        TimeSpan remaining = TimeSpan.FromSeconds((DateTime.Now - Started).TotalSeconds * (files.Count - i) / i);
                                                         string remainingSTR = remaining.ToString(@"hh\:mm\:ss");
                                                         Application.Current.Dispatcher.InvokeAsync(() =>
                                                         {
@@ -762,7 +759,7 @@ namespace PrtblBuilder
                                         // On any error the open-result-folder option is hidden and
                                         // cleared, so finishing from Bye will not open the
                                         // destination. The page still moves on to Bye.
-                                        Application.Current.Dispatcher.Invoke((Action)delegate
+                                        Application.Current.Dispatcher.Invoke(delegate
                                         {
                                             InProgress = false;
                                             IsVisibleOpenResultFolder = false;
