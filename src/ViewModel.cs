@@ -340,19 +340,19 @@ namespace PrtblBuilder
                                             {
                                                 foreach (var file in Directory.GetFiles(DataSW5Folder, "*.*", SearchOption.AllDirectories))
                                                 {
-                                                    string file1 = FileHelper.GetUNCPath(file);
+                                                    string uncFile = FileHelper.GetUNCPath(file);
                                                     // All database and licence folders are collected
                                                     // whatever program is selected, each into the
                                                     // subfolder of the product it belongs to.
                                                     var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD5\Data".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
-                                                        Source = file1,
+                                                        Source = uncFile,
                                                         Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                      file.Remove(0, DataSW5Folder.Length - 1).Trim('\\')))
                                                     });
                                                     FilesCountDataSW++;
-                                                    TotalSize += new FileInfo(file1).Length;
+                                                    TotalSize += new FileInfo(uncFile).Length;
                                                 }
                                             }
                                             this.DispatcherWriteLog($"Найдено файлов баз SW5/EW: {FilesCountDataSW}", LogMessage.LogLevel.Info);
@@ -364,16 +364,16 @@ namespace PrtblBuilder
                                             {
                                                 foreach (var file in Directory.GetFiles(DataEW5Folder, "*.*", SearchOption.AllDirectories))
                                                 {
-                                                    string file1 = FileHelper.GetUNCPath(file);
+                                                    string uncFile = FileHelper.GetUNCPath(file);
                                                     var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\ExpertWIZARD\Data".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
-                                                        Source = file1,
+                                                        Source = uncFile,
                                                         Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                      file.Remove(0, DataEW5Folder.Length - 1).Trim('\\')))
                                                     });
                                                     FilesCountDataEW++;
-                                                    TotalSize += new FileInfo(file1).Length;
+                                                    TotalSize += new FileInfo(uncFile).Length;
                                                 }
                                             }
                                             this.DispatcherWriteLog($"Найдено файлов баз SW5/EW: {FilesCountDataEW}", LogMessage.LogLevel.Info);
@@ -385,16 +385,16 @@ namespace PrtblBuilder
                                             {
                                                 foreach (var file in Directory.GetFiles(Data4Folder, "*.*", SearchOption.AllDirectories))
                                                 {
-                                                    string file1 = FileHelper.GetUNCPath(file);
+                                                    string uncFile = FileHelper.GetUNCPath(file);
                                                     var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD4\Data".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
-                                                        Source = file1,
+                                                        Source = uncFile,
                                                         Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                      file.Remove(0, Data4Folder.Length - 1).Trim('\\')))
                                                     });
                                                     FilesCountData4++;
-                                                    TotalSize += new FileInfo(file1).Length;
+                                                    TotalSize += new FileInfo(uncFile).Length;
                                                 }
                                             }
                                             this.DispatcherWriteLog($"Найдено файлов баз SW4: {FilesCountData4}", LogMessage.LogLevel.Info);
@@ -406,16 +406,16 @@ namespace PrtblBuilder
                                             {
                                                 foreach (var file in Directory.GetFiles(LicenseSW5DataFolder, "*.*", SearchOption.AllDirectories))
                                                 {
-                                                    string file1 = FileHelper.GetUNCPath(file);
+                                                    string uncFile = FileHelper.GetUNCPath(file);
                                                     var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD5\license\data".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
-                                                        Source = file1,
+                                                        Source = uncFile,
                                                         Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                      file.Remove(0, LicenseSW5DataFolder.Length - 1).Trim('\\')))
                                                     });
                                                     FilesCountDataLicenseSW++;
-                                                    TotalSize += new FileInfo(file1).Length;
+                                                    TotalSize += new FileInfo(uncFile).Length;
                                                 }
                                             }
                                             this.DispatcherWriteLog($"Найдено файлов лицензий баз SW5/EW: {FilesCountDataLicenseSW}", LogMessage.LogLevel.Info);
@@ -427,16 +427,16 @@ namespace PrtblBuilder
                                             {
                                                 foreach (var file in Directory.GetFiles(LicenseEW5DataFolder, "*.*", SearchOption.AllDirectories))
                                                 {
-                                                    string file1 = FileHelper.GetUNCPath(file);
+                                                    string uncFile = FileHelper.GetUNCPath(file);
                                                     var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\ExpertWIZARD\license\data".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
-                                                        Source = file1,
+                                                        Source = uncFile,
                                                         Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                      file.Remove(0, LicenseEW5DataFolder.Length - 1).Trim('\\')))
                                                     });
                                                     FilesCountDataLicenseEW++;
-                                                    TotalSize += new FileInfo(file1).Length;
+                                                    TotalSize += new FileInfo(uncFile).Length;
                                                 }
                                             }
                                             this.DispatcherWriteLog($"Найдено файлов лицензий баз SW5/EW: {FilesCountDataLicenseEW}", LogMessage.LogLevel.Info);
@@ -448,16 +448,16 @@ namespace PrtblBuilder
                                             {
                                                 foreach (var file in Directory.GetFiles(License4DataFolder, "*.*", SearchOption.AllDirectories))
                                                 {
-                                                    string file1 = FileHelper.GetUNCPath(file);
+                                                    string uncFile = FileHelper.GetUNCPath(file);
                                                     var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD4\license\data".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
-                                                        Source = file1,
+                                                        Source = uncFile,
                                                         Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                      file.Remove(0, License4DataFolder.Length - 1).Trim('\\')))
                                                     });
                                                     FilesCountDataLicense4++;
-                                                    TotalSize += new FileInfo(file1).Length;
+                                                    TotalSize += new FileInfo(uncFile).Length;
                                                 }
                                             }
                                             this.DispatcherWriteLog($"Найдено файлов лицензий баз SW4: {FilesCountDataLicense4}", LogMessage.LogLevel.Info);
@@ -472,15 +472,15 @@ namespace PrtblBuilder
                                             foreach (var file in Directory.GetFiles(LicenseSW5ProductFolder, "*.*", SearchOption.AllDirectories))
                                             {
                                                 var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD5\license\product".Trim('\\')));
-                                                string file1 = FileHelper.GetUNCPath(file);
+                                                string uncFile = FileHelper.GetUNCPath(file);
                                                 files.Add(new CopyFileInfo
                                                 {
-                                                    Source = file1,
+                                                    Source = uncFile,
                                                     Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                  file.Remove(0, LicenseSW5ProductFolder.Length - 1).Trim('\\')))
                                                 });
                                                 FilesCountProductSW++;
-                                                TotalSize += new FileInfo(file1).Length;
+                                                TotalSize += new FileInfo(uncFile).Length;
                                             }
                                         }
                                         this.DispatcherWriteLog($"Найдено файлов лицензий программы SW5/EW: {FilesCountProductSW}", LogMessage.LogLevel.Info);
@@ -493,15 +493,15 @@ namespace PrtblBuilder
                                             foreach (var file in Directory.GetFiles(LicenseEW5ProductFolder, "*.*", SearchOption.AllDirectories))
                                             {
                                                 var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\ExpertWIZARD\license\product".Trim('\\')));
-                                                string file1 = FileHelper.GetUNCPath(file);
+                                                string uncFile = FileHelper.GetUNCPath(file);
                                                 files.Add(new CopyFileInfo
                                                 {
-                                                    Source = file1,
+                                                    Source = uncFile,
                                                     Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                  file.Remove(0, LicenseEW5ProductFolder.Length - 1).Trim('\\')))
                                                 });
                                                 FilesCountProductEW++;
-                                                TotalSize += new FileInfo(file1).Length;
+                                                TotalSize += new FileInfo(uncFile).Length;
                                             }
                                         }
                                         this.DispatcherWriteLog($"Найдено файлов лицензий программы SW5/EW: {FilesCountProductEW}", LogMessage.LogLevel.Info);
@@ -514,15 +514,15 @@ namespace PrtblBuilder
                                             foreach (var file in Directory.GetFiles(License4ProductFolder, "*.*", SearchOption.AllDirectories))
                                             {
                                                 var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD4\license\product".Trim('\\')));
-                                                string file1 = FileHelper.GetUNCPath(file);
+                                                string uncFile = FileHelper.GetUNCPath(file);
                                                 files.Add(new CopyFileInfo
                                                 {
-                                                    Source = file1,
+                                                    Source = uncFile,
                                                     Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                  file.Remove(0, License4ProductFolder.Length - 1).Trim('\\')))
                                                 });
                                                 FilesCountProduct4++;
-                                                TotalSize += new FileInfo(file1).Length;
+                                                TotalSize += new FileInfo(uncFile).Length;
                                             }
                                         }
                                         this.DispatcherWriteLog($"Найдено файлов лицензий программы SW4: {FilesCountProduct4}", LogMessage.LogLevel.Info);
@@ -535,15 +535,15 @@ namespace PrtblBuilder
                                             foreach (var file in Directory.GetFiles(LicenseSW5ModuleFolder, "*.*", SearchOption.AllDirectories))
                                             {
                                                 var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD5\license\module".Trim('\\')));
-                                                string file1 = FileHelper.GetUNCPath(file);
+                                                string uncFile = FileHelper.GetUNCPath(file);
                                                 files.Add(new CopyFileInfo
                                                 {
-                                                    Source = file1,
+                                                    Source = uncFile,
                                                     Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                  file.Remove(0, LicenseSW5ModuleFolder.Length - 1).Trim('\\')))
                                                 });
                                                 FilesCountModuleSW++;
-                                                TotalSize += new FileInfo(file1).Length;
+                                                TotalSize += new FileInfo(uncFile).Length;
                                             }
                                         }
                                         this.DispatcherWriteLog($"Найдено файлов лицензий на модули SW5/EW: {FilesCountModuleSW}", LogMessage.LogLevel.Info);
@@ -556,15 +556,15 @@ namespace PrtblBuilder
                                             foreach (var file in Directory.GetFiles(LicenseEW5ModuleFolder, "*.*", SearchOption.AllDirectories))
                                             {
                                                 var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\ExpertWIZARD\license\module".Trim('\\')));
-                                                string file1 = FileHelper.GetUNCPath(file);
+                                                string uncFile = FileHelper.GetUNCPath(file);
                                                 files.Add(new CopyFileInfo
                                                 {
-                                                    Source = file1,
+                                                    Source = uncFile,
                                                     Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                  file.Remove(0, LicenseEW5ModuleFolder.Length - 1).Trim('\\')))
                                                 });
                                                 FilesCountModuleEW++;
-                                                TotalSize += new FileInfo(file1).Length;
+                                                TotalSize += new FileInfo(uncFile).Length;
                                             }
                                         }
                                         this.DispatcherWriteLog($"Найдено файлов лицензий на модули SW5/EW: {FilesCountModuleEW}", LogMessage.LogLevel.Info);
@@ -577,15 +577,15 @@ namespace PrtblBuilder
                                             foreach (var file in Directory.GetFiles(License4ModuleFolder, "*.*", SearchOption.AllDirectories))
                                             {
                                                 var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"AppData\Syvetra\SmetaWIZARD4\license\module".Trim('\\')));
-                                                string file1 = FileHelper.GetUNCPath(file);
+                                                string uncFile = FileHelper.GetUNCPath(file);
                                                 files.Add(new CopyFileInfo
                                                 {
-                                                    Source = file1,
+                                                    Source = uncFile,
                                                     Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                  file.Remove(0, License4ModuleFolder.Length - 1).Trim('\\')))
                                                 });
                                                 FilesCountModule4++;
-                                                TotalSize += new FileInfo(file1).Length;
+                                                TotalSize += new FileInfo(uncFile).Length;
                                             }
                                         }
                                         this.DispatcherWriteLog($"Найдено файлов лицензий на модули SW4: {FilesCountModule4}", LogMessage.LogLevel.Info);
@@ -605,16 +605,16 @@ namespace PrtblBuilder
                                             {
                                                 foreach (var file in Directory.GetFiles(UserTemplateFolder, "*.*", SearchOption.AllDirectories))
                                                 {
-                                                    string file1 = FileHelper.GetUNCPath(file);
+                                                    string uncFile = FileHelper.GetUNCPath(file);
                                                     var Destination = Path.GetFullPath(Path.Combine(SelectedDestinationFolders, $@"User\Documents\Templates".Trim('\\')));
                                                     files.Add(new CopyFileInfo
                                                     {
-                                                        Source = file1,
+                                                        Source = uncFile,
                                                         Destination = Path.GetFullPath(Path.Combine(Destination.Trim('\\'),
                                                                                                      file.Remove(0, UserTemplateFolder.Length).Trim('\\')))
                                                     });
                                                     FilesCountUserTemplates++;
-                                                    TotalSize += new FileInfo(file1).Length;
+                                                    TotalSize += new FileInfo(uncFile).Length;
                                                 }
                                             }
                                             this.DispatcherWriteLog($"Найдено файлов шаблонов SW5/EW: {FilesCountUserTemplates}", LogMessage.LogLevel.Info);
