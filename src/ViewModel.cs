@@ -1008,9 +1008,9 @@ namespace PrtblBuilder
             this.LogMessages.CollectionChanged += LogMessages_CollectionChanged;
             // GetCommandLineArgs also includes the program path. The flag is matched
             // case-insensitively and only as a whole argument.
-            foreach (var start in Environment.GetCommandLineArgs())
+            foreach (var arg in Environment.GetCommandLineArgs())
             {
-                if (start.ToLower() == "-debug")
+                if (arg.ToLower() == "-debug")
                 {
                     IsDebugRunning = true;
                 }
@@ -1018,7 +1018,7 @@ namespace PrtblBuilder
             // The registry scan runs on a pool thread, but Result blocks the constructor until it
             // finishes. So SourcePrograms is filled before the selection made below. Disposing the
             // finished task is allowed.
-            using (var Prog = Task<ProductDescription[]>.Factory.StartNew(() => { return DefaultSourceProgramFolder(); }))
+            using (var Prog = Task<ProductDescription[]>.Factory.StartNew(() => { return DefaultSourcePrograms(); }))
             {
                 foreach (var program in Prog.Result)
                 {
@@ -1080,7 +1080,7 @@ namespace PrtblBuilder
             get { return _CopySettings; }
             set { Set(ref _CopySettings, value); }
         }
-        private ProductDescription[] DefaultSourceProgramFolder()
+        private ProductDescription[] DefaultSourcePrograms()
         {
             try
             {
